@@ -222,14 +222,14 @@ namespace SolraTo
                                     .Where(a => guidsGroups.Contains(a.GuidWhat) && a.GuidWhatType == guidSomethingType);
 
                                 CAuthorization[] groupsAuthorizations = getGroups.ToArray();
-                                string[] groups = getUsersGuidsByAuthorizations(groupsAuthorizations);
+                                string[] groupsUsers = getUsersGuidsByAuthorizations(groupsAuthorizations);
 
                                 // Get all event subcribers
                                 string[] guidsSubscribers = getEventSubscribers(guidSomething);
 
-                                string[] intersectGroups = groups.Intersect(guidsSubscribers).ToArray();
+                                string[] authorizedSubscribers = groupsUsers.Intersect(guidsSubscribers).ToArray();
 
-                                authorizedGuids.AddRange(intersectGroups);
+                                authorizedGuids.AddRange(authorizedSubscribers);
                                 if (!authorizedGuids.Contains(guidSomething)) authorizedGuids.Add(guidSomething);
 
                                 break;
@@ -299,14 +299,14 @@ namespace SolraTo
                                 && a.GuidWhoDomainGuid == guidDomain);
 
                             CAuthorization[] groupsAuthorizations = getGroups.ToArray();
-                            string[] groups = getUsersGuidsByAuthorizations(groupsAuthorizations);
+                            string[] groupsUsers = getUsersGuidsByAuthorizations(groupsAuthorizations);
 
                             // Get all event subcribers
                             string[] guidsSubscribers = getEventSubscribers(guidSomething);
 
-                            string[] intersectGroups = groups.Intersect(guidsSubscribers).ToArray();
+                            string[] authorizedSubscribers = groupsUsers.Intersect(guidsSubscribers).ToArray();
 
-                            authorizedGuids.AddRange(intersectGroups);
+                            authorizedGuids.AddRange(authorizedSubscribers);
                             if (!authorizedGuids.Contains(guidSomething)) authorizedGuids.Add(guidSomething);
 
                             break;
@@ -355,9 +355,9 @@ namespace SolraTo
                             // Get user guids data in this GUID
                             string guidWho = auth.GuidWho;
                             string[] guidsGroupUsers = CContext.Controllers.Admin.GetUsersGuidsByGroup(guidWho);
-                            foreach (string guidGroup in guidsGroupUsers)
+                            foreach (string guidUser in guidsGroupUsers)
                             {
-                                if (!userGuids.Contains(guidGroup)) userGuids.Add(guidGroup);
+                                if (!userGuids.Contains(guidUser)) userGuids.Add(guidUser);
                             }
                             break;
                         default:
@@ -415,7 +415,7 @@ namespace SolraTo
         public bool IsUserAuthorizedToApplication(string guidApp, string guidUser)
         {
             bool res = true;
-            string guidFinded = string.Empty;
+            string guidFound = string.Empty;
 
             string[] authorizedUsersIds = null;
 
@@ -428,10 +428,10 @@ namespace SolraTo
                     // Check guid
                     if (authorizedUsersIds != null)
                     {
-                        guidFinded = authorizedUsersIds.FirstOrDefault(u => u == guidUser);
+                        guidFound = authorizedUsersIds.FirstOrDefault(u => u == guidUser);
                     }
 
-                    if (string.IsNullOrWhiteSpace(guidFinded))
+                    if (string.IsNullOrWhiteSpace(guidFound))
                     {
                         ClTrace.WriteLine("IsUserAuthorizedToApplication() - UnAuthorized: user {0} is not authorized to {1}", guidUser, guidApp);
                         res = false;
@@ -501,11 +501,11 @@ namespace SolraTo
             {
                 if(!skipLicencesCheck)
                 {
-                    var exApp = authorizations.Where(a => a.GuidWhatType == EGuidType.eApplication).GroupBy(a => a.GuidWhat).ToArray();
-                    foreach (var apps in exApp)
+                    var authorizationsByApplication = authorizations.Where(a => a.GuidWhatType == EGuidType.eApplication).GroupBy(a => a.GuidWhat).ToArray();
+                    foreach (var applicationAuthorizations in authorizationsByApplication)
                     {
-                        string applicationGUID = apps.Key;
-                        string[] userList = apps.Select(a => a.GuidWho).ToArray();
+                        string applicationGUID = applicationAuthorizations.Key;
+                        string[] userList = applicationAuthorizations.Select(a => a.GuidWho).ToArray();
                         if (!CContext.Controllers.Security.CanAddSomeonesToApplication(userList, applicationGUID))
                         {
                             result.ErrorMessage = EError.LICENCES_LIMIT_OVERFLOW.ToString();
@@ -523,9 +523,9 @@ namespace SolraTo
                         && a.GuidWho == authorization.GuidWho
                         && a.GuidWhoType == authorization.GuidWhoType
                     );
-                    CAuthorization exAuth = queryable.FirstOrDefault();
+                    CAuthorization existingAuthorization = queryable.FirstOrDefault();
 
-                    if (exAuth == null)
+                    if (existingAuthorization == null)
                     {
                         CResult saveResult = (CResult)CContext.Database.Save<CAuthorization>(authorization);
                         saveResult.ThrowIfError();
@@ -548,11 +548,11 @@ namespace SolraTo
 
             try
             {
-                IQueryable<CAuthorization> queryableglb = CContext.Database.Queryable<CAuthorization>()
+                IQueryable<CAuthorization> queryable = CContext.Database.Queryable<CAuthorization>()
                     .Where(a => a.GuidWhatType == guidWhatType && a.GuidWhat == guidWhat && guidsWho.Contains(a.GuidWho));
-                string[] deleteds = queryableglb.Select(a => a.Guid).ToArray();
+                string[] deleted = queryable.Select(a => a.Guid).ToArray();
 
-                result = DeleteAuthorizations(deleteds);
+                result = DeleteAuthorizations(deleted);
                 result.ThrowIfError();
                 if (guidWhatType == EGuidType.eApplication)
                 {
@@ -644,7 +644,7 @@ namespace SolraTo
                                              CSeldarexApplicationsGuids.ALT, CSeldarexApplicationsGuids.VIP, CSeldarexApplicationsGuids.VIS, CSeldarexApplicationsGuids.CNV,
                                              CSeldarexApplicationsGuids.RUL, CSeldarexApplicationsGuids.REC, CSeldarexApplicationsGuids.CNF, CSeldarexApplicationsGuids.TLK, CSeldarexApplicationsGuids.SRV,
                                              CSeldarexApplicationsGuids.RCC};
-                var exDir = new KeyValuePair<EDirectoryServerType, EDirectoryType>[] {
+                var directoryTypes = new KeyValuePair<EDirectoryServerType, EDirectoryType>[] {
                                             new KeyValuePair<EDirectoryServerType, EDirectoryType>(EDirectoryServerType.eADS, EDirectoryType.eEmployee),
                                             new KeyValuePair<EDirectoryServerType, EDirectoryType>(EDirectoryServerType.eADS, EDirectoryType.eDepartment),
                                             new KeyValuePair<EDirectoryServerType, EDirectoryType>(EDirectoryServerType.eLDAPOpenLDAP, EDirectoryType.eEmployee),
@@ -666,7 +666,7 @@ namespace SolraTo
                                             new KeyValuePair<EDirectoryServerType, EDirectoryType>(EDirectoryServerType.eLDAPMidOffice, EDirectoryType.eEmployee),
                                             new KeyValuePair<EDirectoryServerType, EDirectoryType>(EDirectoryServerType.eGoogleAPI, EDirectoryType.eEmployee)
                                             };
-                var exColl = new EServerType[] { EServerType.eLyncServer, EServerType.eSkypeOnline, EServerType.eFacebookCollaboration, EServerType.eGoogleHangout, EServerType.eMicrosoftHosting, EServerType.eS4B };
+                var collaborationTypes = new EServerType[] { EServerType.eLyncServer, EServerType.eSkypeOnline, EServerType.eFacebookCollaboration, EServerType.eGoogleHangout, EServerType.eMicrosoftHosting, EServerType.eS4B };
 
                 var apps = CContext.Database.Queryable<CApplication>().Select(a => new CApplication {
                     Guid = a.Guid.ToLower(),
@@ -677,25 +677,25 @@ namespace SolraTo
                 if (apps == null) throw new CSeldarexException("ErrorFetchingApplications");
                 if (cmps == null) throw new CSeldarexException("ErrorFetchingCompanies");
 
-                var cvs = new System.Text.StringBuilder();
-                cvs.Append("Company;Domain;Variant;CSTA");
+                var csv = new System.Text.StringBuilder();
+                csv.Append("Company;Domain;Variant;CSTA");
 
                 foreach (var guidApplication in telApps)
                 {
-                    cvs.Append(";" + apps.Where(a => a.Guid == guidApplication).Select(a => a.ShortName).FirstOrDefault());
+                    csv.Append(";" + apps.Where(a => a.Guid == guidApplication).Select(a => a.ShortName).FirstOrDefault());
                 }
-                foreach (var directoryGuid in exDir)
+                foreach (var directoryType in directoryTypes)
                 {
-                    if (directoryGuid.Value == EDirectoryType.eEmployee)
-                        cvs.Append(";" + directoryGuid.Key);
+                    if (directoryType.Value == EDirectoryType.eEmployee)
+                        csv.Append(";" + directoryType.Key);
                     else
-                        cvs.Append(";" + directoryGuid.Key + "_" + directoryGuid.Value);
+                        csv.Append(";" + directoryType.Key + "_" + directoryType.Value);
                 }
-                foreach (var collaborationType in exColl)
+                foreach (var collaborationType in collaborationTypes)
                 {
-                    cvs.Append(";" + collaborationType + "_COLLAB");
+                    csv.Append(";" + collaborationType + "_COLLAB");
                 }
-                cvs.AppendLine();
+                csv.AppendLine();
                 foreach (var cmp in cmps.OrderBy(c => c.Name))
                 {
                     #region per domain
@@ -708,50 +708,50 @@ namespace SolraTo
                             var dmnName = dom.Name.Replace(";", ":");
                             string csta = CContext.Database.Queryable<CPbxLink>().Where(pbx => pbx.DomainGuid == dom.Guid && pbx.Protocol == EProtocol.TCP)
                                 .Select(pbx => pbx.Ip + ":" + pbx.Port).FirstOrDefault();
-                            cvs.Append(cmpName + ";" + dmnName + ";" + CContext.Variant + ";" + csta);
+                            csv.Append(cmpName + ";" + dmnName + ";" + CContext.Variant + ";" + csta);
 
                             //applications count
                             var authorizations = CContext.Database.Queryable<CAuthorization>().Where(a => a.GuidWhatType == EGuidType.eApplication && a.GuidWhoDomainGuid == dom.Guid).ToArray();
                             foreach (var guidApplication in telApps)
                             {
-                                string[] userss = null;
+                                string[] users = null;
                                 string telAppCount;
                                 if (guidApplication == CSeldarexApplicationsGuids.CNF)
                                 {
-                                    var queryable2 = CContext.Database.Queryable<CBotsGroup>().Where(bg => bg.DomainGuid == dom.Guid && bg.Devices != null && bg.ApplicationGuid != CSeldarexApplicationsGuids.VIS);
-                                    var cnt2 = queryable2.Select(bg => bg.Devices.Count).ToArray();
-                                    telAppCount = cnt2.Length > 0 ? cnt2.Sum().ToString() : "0";
+                                    var queryableBotsGroups = CContext.Database.Queryable<CBotsGroup>().Where(bg => bg.DomainGuid == dom.Guid && bg.Devices != null && bg.ApplicationGuid != CSeldarexApplicationsGuids.VIS);
+                                    var devicesCounts = queryableBotsGroups.Select(bg => bg.Devices.Count).ToArray();
+                                    telAppCount = devicesCounts.Length > 0 ? devicesCounts.Sum().ToString() : "0";
                                 }
                                 else if (guidApplication == CSeldarexApplicationsGuids.CNV)
                                 {
-                                    var queryable2 = CContext.Database.Queryable<CBotsGroup>().Where(bg => bg.DomainGuid == dom.Guid && bg.Devices != null && bg.ApplicationGuid == CSeldarexApplicationsGuids.VIS);
-                                    var cnt2 = queryable2.Select(bg => bg.Devices.Count).ToArray();
-                                    telAppCount = cnt2.Length > 0 ? cnt2.Sum().ToString() : "0";
+                                    var queryableBotsGroups = CContext.Database.Queryable<CBotsGroup>().Where(bg => bg.DomainGuid == dom.Guid && bg.Devices != null && bg.ApplicationGuid == CSeldarexApplicationsGuids.VIS);
+                                    var devicesCounts = queryableBotsGroups.Select(bg => bg.Devices.Count).ToArray();
+                                    telAppCount = devicesCounts.Length > 0 ? devicesCounts.Sum().ToString() : "0";
                                 }
                                 else
                                 {
-                                    userss = getUsersGuidsByAuthorizations(authorizations.Where(a => a.GuidWhat == guidApplication).ToArray());
-                                    telAppCount = userss == null ? "Error" : userss.Length.ToString();
+                                    users = getUsersGuidsByAuthorizations(authorizations.Where(a => a.GuidWhat == guidApplication).ToArray());
+                                    telAppCount = users == null ? "Error" : users.Length.ToString();
                                 }
-                                cvs.Append(";" + telAppCount);
+                                csv.Append(";" + telAppCount);
                             }
 
                             #region directories count
                             //directories count
                             var directories = CContext.Database.Queryable<CDirectory>().Where(d => d.DomainGuid == dom.Guid && d.Type != EDirectoryType.eUser && d.Type != EDirectoryType.ePersonnalDirectory).ToArray();
                             var authorizationsD = CContext.Database.Queryable<CAuthorization>().Where(a => a.GuidWhatType == EGuidType.eDirectory && a.GuidWhoDomainGuid == dom.Guid).ToArray();
-                            foreach (var directoryType in exDir)
+                            foreach (var directoryType in directoryTypes)
                             {
                                 var guidsDirectories = directories.Where(d => d.ServerType == directoryType.Key && d.Type == directoryType.Value).Select(d => d.Guid).ToArray();
                                 if (guidsDirectories == null || guidsDirectories.Length == 0)
                                 {
-                                    cvs.Append(";0");
+                                    csv.Append(";0");
                                 }
                                 else
                                 {
                                     string[] uIds = getUsersGuidsByAuthorizations(authorizationsD.Where(a => guidsDirectories.Contains(a.GuidWhat)).ToArray());
                                     var telDirCount = uIds == null ? "Error" : uIds.Length.ToString();
-                                    cvs.Append(";" + telDirCount);
+                                    csv.Append(";" + telDirCount);
                                 }
                             }
                             #endregion
@@ -759,27 +759,27 @@ namespace SolraTo
                             #region collaborations count
                             //collaborations count
                             var collaborations = CContext.Database.Queryable<CCollaborationServer>().Where(cs => cs.DomainGuid == dom.Guid).ToArray();
-                            foreach (var collaborationType in exColl)
+                            foreach (var collaborationType in collaborationTypes)
                             {
                                 if (collaborations.Where(cs => cs.ServerType == collaborationType).FirstOrDefault() == null)
-                                    cvs.Append(";0");
+                                    csv.Append(";0");
                                 else
-                                    cvs.Append(";1");
+                                    csv.Append(";1");
                             }
                             #endregion
 
-                            cvs.AppendLine();
+                            csv.AppendLine();
                         }
                     }
                     #endregion
                 }
 
-                var typer = "LicencesReports";
-                var filer = DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss") + ".csv";
-                var finalDirr = CContext.DataPath + Path.DirectorySeparatorChar + typer;
-                string ret = CContext.DataURL + "/" + typer + "/" + filer;
-                System.IO.Directory.CreateDirectory(finalDirr);
-                System.IO.File.AppendAllText(finalDirr + Path.DirectorySeparatorChar + filer, cvs.ToString());
+                var reportsFolder = "LicencesReports";
+                var reportFileName = DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss") + ".csv";
+                var reportsDirectory = CContext.DataPath + Path.DirectorySeparatorChar + reportsFolder;
+                string ret = CContext.DataURL + "/" + reportsFolder + "/" + reportFileName;
+                System.IO.Directory.CreateDirectory(reportsDirectory);
+                System.IO.File.AppendAllText(reportsDirectory + Path.DirectorySeparatorChar + reportFileName, csv.ToString());
                 return ret;
             }
             catch (Exception ex)
