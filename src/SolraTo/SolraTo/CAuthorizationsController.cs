@@ -40,7 +40,7 @@ namespace SolraTo
                 }
                 else if (parameter.Contains(';'))
                 {
-                    EGuidType type = (EGuidType)Enum.Parse(typeof(EGuidType), parameter.Split(';')[0]);
+                    EGuidType type = Enum.Parse<EGuidType>(parameter.Split(';')[0]);
                     string guidSomething = parameter.Split(';')[1];
                     // Remove the right cache
                     if (_authorizedUsersCache.ContainsKey(type) && _authorizedUsersCache[type].ContainsKey(guidSomething))
@@ -348,13 +348,11 @@ namespace SolraTo
                     switch (auth.GuidWhoType)
                     {
                         case EGuidType.eUser:
-                            string userGuid = auth.GuidWho;
-                            if (!userGuids.Contains(userGuid)) userGuids.Add(userGuid);
+                            if (!userGuids.Contains(auth.GuidWho)) userGuids.Add(auth.GuidWho);
                             break;
                         case EGuidType.eGroup:
                             // Get user guids data in this GUID
-                            string guidWho = auth.GuidWho;
-                            string[] guidsGroupUsers = CContext.Controllers.Admin.GetUsersGuidsByGroup(guidWho);
+                            string[] guidsGroupUsers = CContext.Controllers.Admin.GetUsersGuidsByGroup(auth.GuidWho);
                             foreach (string guidUser in guidsGroupUsers)
                             {
                                 if (!userGuids.Contains(guidUser)) userGuids.Add(guidUser);
@@ -455,8 +453,7 @@ namespace SolraTo
                 IQueryable<CContact> queryable = CContext.Database.Queryable<CContact>().Where(c => c.PersonGuid == guidPerson && c.IsUser);
                 string guidMonitored = queryable.Select(c => c.Guid).FirstOrDefault();
                 string[] authorizedGuids = CContext.Controllers.Authorizations.GetAuthorizedSomethingsGuidsByUser(guidUserRequester, EGuidType.ePresence);
-                bool auth = authorizedGuids != null && guidMonitored != null && authorizedGuids.Contains(guidMonitored);
-                return auth;
+                return authorizedGuids != null && guidMonitored != null && authorizedGuids.Contains(guidMonitored);
             }
             catch (Exception ex)
             {
@@ -527,7 +524,7 @@ namespace SolraTo
 
                     if (existingAuthorization == null)
                     {
-                        CResult saveResult = (CResult)CContext.Database.Save<CAuthorization>(authorization);
+                        CResult saveResult = CContext.Database.Save<CAuthorization>(authorization);
                         saveResult.ThrowIfError();
                     }
                 }
@@ -677,7 +674,7 @@ namespace SolraTo
                 if (apps == null) throw new CSeldarexException("ErrorFetchingApplications");
                 if (cmps == null) throw new CSeldarexException("ErrorFetchingCompanies");
 
-                var csv = new System.Text.StringBuilder();
+                var csv = new StringBuilder();
                 csv.Append("Company;Domain;Variant;CSTA");
 
                 foreach (var guidApplication in telApps)
@@ -778,8 +775,8 @@ namespace SolraTo
                 var reportFileName = DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss") + ".csv";
                 var reportsDirectory = CContext.DataPath + Path.DirectorySeparatorChar + reportsFolder;
                 string ret = CContext.DataURL + "/" + reportsFolder + "/" + reportFileName;
-                System.IO.Directory.CreateDirectory(reportsDirectory);
-                System.IO.File.AppendAllText(reportsDirectory + Path.DirectorySeparatorChar + reportFileName, csv.ToString());
+                Directory.CreateDirectory(reportsDirectory);
+                File.AppendAllText(reportsDirectory + Path.DirectorySeparatorChar + reportFileName, csv.ToString());
                 return ret;
             }
             catch (Exception ex)
